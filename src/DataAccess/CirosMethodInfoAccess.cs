@@ -1,0 +1,22 @@
+using Topos.ModUtils;
+using System.Data.OleDb;
+using Topos.ToposExceptions;
+using Sherpa.DataTierInterface;
+using Sherpa.BSTierInterface;
+using Sherpa.BSTier;
+using Topos.TPDataTier;
+
+namespace BelveVel.Data
+{
+    public class EleLineInfo
+    {
+        public string mUnit;
+        public string mLineName;
+
+        public EleLineInfo(string unit, string lineName)
+        {
+            this.mUnit = unit;
+            this.mLineName = lineName;
+        }
+    }
+}
