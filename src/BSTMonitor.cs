@@ -6,8 +6,6 @@ using System.Data;
 using System.Windows.Forms;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
-using Infragistics.Win;
-using Infragistics.Win.UltraWinGrid;
 
 using Sherpa.SherpaBSTier;
 using Sherpa.BSTierInterface;

@@ -208,12 +208,12 @@ namespace BelveVel.Data
 		/// </summary>
 		public void InitRefreshStartEndDates()
 		{	
-			if ((RefDateTimeRefreshParams != null) &&
-				(RefDateTimeRefreshParams.InitStartEndDate()
+			if ((RefDateTimeParams != null) &&
+				(RefDateTimeParams.InitStartEndDate()
 				))
 			{
-				StartDate = RefDateTimeRefreshParams.StartDate;
-				EndDate = RefDateTimeRefreshParams.EndDate;
+				StartDate = RefDateTimeParams.StartDate;
+				EndDate = RefDateTimeParams.EndDate;
 			}
 		}
 		#endregion

@@ -1,9 +1,7 @@
-using Topos.ModUtils;
 using System.Data.OleDb;
 using Topos.ToposExceptions;
 using Sherpa.DataTierInterface;
 using Sherpa.BSTierInterface;
-using Sherpa.BSTier;
 using Topos.TPDataTier;
 
 namespace BelveVel.Data

@@ -2,16 +2,12 @@ using System.Data;
 using System.Data.OleDb;
 using System.Text;
 using BelveVel.Data;
-using Sherpa.UColumnInfo;
 
-using Sherpa.BSTier;
 using Sherpa.BSTierInterface;
 using Sherpa.DataTierInterface;
-using Sherpa.Data;
 
 using Topos.ToposExceptions;
 using Topos.TPDataTier;
-using Topos.ModUtils;
 
 namespace BelveVel.Data
 {

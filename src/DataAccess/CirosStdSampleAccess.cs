@@ -4,14 +4,10 @@ using System.Data.OleDb;
 using System.Text;
 using BelveVel.Data;
 
-using Sherpa.BSTier;
 using Sherpa.BSTierInterface;
 using Sherpa.DataTierInterface;
-using Sherpa.Data;
 using Topos.ToposExceptions;
 using Topos.TPDataTier;
-using Topos.ModUtils;
-using Sherpa.UColumnInfo;
 
 namespace BelveVel.Data
 {
@@ -69,7 +65,7 @@ namespace BelveVel.Data
                 strBuilder.AppendFormat("SampleType = {0}", sampleBrowserParam.SampleTypeIdList[0]);
                 for (int i = 1; i < sampleBrowserParam.SampleTypeIdList.Count; i++)
                 {
-                    strBuilder.AppendFormat("OR SampleType = {0}", sampleBrowserParam.SampleTypeIdList[i]);
+                    strBuilder.AppendFormat(" OR SampleType = {0}", sampleBrowserParam.SampleTypeIdList[i]);
                 }
                 strBuilder.Append(")");
             }

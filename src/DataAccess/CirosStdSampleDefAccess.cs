@@ -3,14 +3,10 @@ using System.Data.OleDb;
 using System.Text;
 using BelveVel.Data;
 
-using Sherpa.BSTier;
 using Sherpa.BSTierInterface;
 using Sherpa.DataTierInterface;
-using Sherpa.Data;
 using Topos.ToposExceptions;
 using Topos.TPDataTier;
-using Topos.ModUtils;
-using Sherpa.UColumnInfo;
 
 namespace BelveVel.Data
 {

@@ -4,15 +4,9 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
-using Infragistics.Win.UltraWinGrid;
-using Topos.ModUtils;
-using Sherpa.ModComm;
-using Sherpa.Data;
 using Sherpa.SherpaBSTier;
-using Topos.ToposConst;
 using Topos.ToposExceptions;
 using BelveVel.Data;
-using Sherpa.BSTier;
 
 
 namespace BelveVel.Data

@@ -123,7 +123,7 @@ namespace BelveVel.Data
                     query.AppendFormat("SampleType = {0}", spBrParam.SampleTypeIdList[0]);
                     for (int i = 1; i < spBrParam.SampleTypeIdList.Count; i++)
                     {
-                        query.AppendFormat("OR SampleType = {0}", spBrParam.SampleTypeIdList[i]);
+                        query.AppendFormat(" OR SampleType = {0}", spBrParam.SampleTypeIdList[i]);
                     }
 
                     query.Append(")");

@@ -1,5 +1,4 @@
 using System;
-using Topos.Logger;
 using Sherpa.SherpaBSTier;
 using System.Collections;
 

@@ -96,7 +96,7 @@ namespace BelveVel.Data
 				sqlCmd.AppendFormat("SampleType = {0}", SBrParm.SampleTypeIdList[0]);
 				for (int index = 1; index < SBrParm.SampleTypeIdList.Count; index++)
 				{
-					sqlCmd.AppendFormat("OR SampleType = {0}", SBrParm.SampleTypeIdList[index]);
+					sqlCmd.AppendFormat(" OR SampleType = {0}", SBrParm.SampleTypeIdList[index]);
 				}
 				sqlCmd.Append(")");
 
