@@ -10,6 +10,7 @@ if ! command -v mono >/dev/null || ! command -v sqlite3 >/dev/null || ! command 
 	DEBIAN_FRONTEND=noninteractive $SUDO apt-get install -y mono-complete sqlite3 xvfb
 fi
 dotnet build tests -nologo -v q
+dotnet build example/AddInHost -nologo -v q
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: *//')
 xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" \
 	tests/bin/Debug/net48/BelveVel.Data.Tests.dll -parallel none

@@ -126,14 +126,15 @@ INSERT INTO MethCtrlStdTbl VALUES ('Metals', 'CCV 1', 0), ('Metals', 'QC Check',
 		}
 
 		/// <summary>
-		/// Adds a sample with one copper result to the results file
+		/// Adds a sample with one copper result to the results file, in one transaction
 		/// </summary>
 		public void AddSample(int id, string name, DateTime stored, string user)
 		{
-			Execute(ResultsFile, string.Format(@"
+			Execute(ResultsFile, string.Format(@"BEGIN;
 INSERT INTO KSampleResultTbl VALUES ({0}, '{1}', '{2:yyyy-MM-dd HH:mm:ss}', 'Metals', 1, '{3}', 0);
 INSERT INTO KMeasureResultTbl VALUES ({0}0, {0}, -1, 0, 0), ({0}1, {0}, 0, 0, 0);
-INSERT INTO KResultValueTbl VALUES ({0}00, {0}0, 'Cu', 3000000, 65, 2), ({0}10, {0}1, 'Cu', 3000000, 65, 2);",
+INSERT INTO KResultValueTbl VALUES ({0}00, {0}0, 'Cu', 3000000, 65, 2), ({0}10, {0}1, 'Cu', 3000000, 65, 2);
+COMMIT;",
 				id, name, stored, user));
 		}
 
