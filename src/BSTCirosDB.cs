@@ -412,7 +412,7 @@ namespace BelveVel.Data
 				{
 					foreach (DataRow row in smplTbl.Rows)
 					{
-						object TypeVal = mSmplBrwParam.GetSampleType((int)row[smpleTypeIdIdx]);
+						object TypeVal = ((SampleBrowserParam)mISetupParams).GetSampleType((int)row[smpleTypeIdIdx]);
 						if (TypeVal != null)
 						{
 							row[smpleTypeIdx] = (string)TypeVal;

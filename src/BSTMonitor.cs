@@ -387,10 +387,10 @@ namespace BelveVel.Data
 
                                                     AddInUtils.ResolveSplDef(mDS, 0);
                                                     mDS.Relations.Remove("SampleDefTempRel");
+                                                    mDS.Tables.Remove(mMonTbl);     //Doesnt dispose table, just remove Its parent
                                                 }
                                                 mDS.Tables.Remove("SampleDefTemp");
                                             }
-                                            mDS.Tables.Remove(mMonTbl);     //Doesnt dispose table, just remove Its parent
                                             mMonBrwParam.ManualWhereList = null;
                                         }
 

@@ -58,7 +58,7 @@ namespace BelveVel.Data.Tests
 			File.WriteAllBytes(file, Saved(query).ToArray());
 			bsTier.Acquire(AcquisitionType.Primary);
 
-			mDb.AddSample(7, "New", DateTime.Now.AddMinutes(-5), "ann");
+			mDb.AddSamples("ann", DateTime.Now.AddMinutes(-5), 7);
 
 			Assert.True(bsTier.RefreshSetupParams(file));
 			Assert.Equal(new[] { 7 }, Ids(bsTier.Refresh()));
@@ -76,8 +76,8 @@ namespace BelveVel.Data.Tests
 			bsTier.Acquire(AcquisitionType.Primary);
 			Assert.Null(bsTier.Refresh());
 
-			mDb.AddSample(7, "New", DateTime.Now, "ann");
-			mDb.AddSample(8, "Other user", DateTime.Now, "bob");
+			mDb.AddSamples("ann", DateTime.Now, 7);
+			mDb.AddSamples("bob", DateTime.Now, 8);
 
 			Assert.Equal(new[] { 7 }, Ids(bsTier.Refresh()));
 			Assert.Null(bsTier.Refresh());

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Text;
 using Mono.Data.Sqlite;
 
 using BelveVel.Data;
@@ -126,16 +127,20 @@ INSERT INTO MethCtrlStdTbl VALUES ('Metals', 'CCV 1', 0), ('Metals', 'QC Check',
 		}
 
 		/// <summary>
-		/// Adds a sample with one copper result to the results file, in one transaction
+		/// Adds samples ("Sample &lt;id&gt;") with one copper result to the results file, in one transaction
 		/// </summary>
-		public void AddSample(int id, string name, DateTime stored, string user)
+		public void AddSamples(string user, DateTime stored, params int[] ids)
 		{
-			Execute(ResultsFile, string.Format(@"BEGIN;
-INSERT INTO KSampleResultTbl VALUES ({0}, '{1}', '{2:yyyy-MM-dd HH:mm:ss}', 'Metals', 1, '{3}', 0);
+			StringBuilder sql = new StringBuilder("BEGIN;");
+			foreach (int id in ids)
+			{
+				sql.AppendFormat(@"
+INSERT INTO KSampleResultTbl VALUES ({0}, 'Sample {0}', '{1:yyyy-MM-dd HH:mm:ss}', 'Metals', 1, '{2}', 0);
 INSERT INTO KMeasureResultTbl VALUES ({0}0, {0}, -1, 0, 0), ({0}1, {0}, 0, 0, 0);
-INSERT INTO KResultValueTbl VALUES ({0}00, {0}0, 'Cu', 3000000, 65, 2), ({0}10, {0}1, 'Cu', 3000000, 65, 2);
-COMMIT;",
-				id, name, stored, user));
+INSERT INTO KResultValueTbl VALUES ({0}00, {0}0, 'Cu', 3000000, 65, 2), ({0}10, {0}1, 'Cu', 3000000, 65, 2);",
+					id, stored, user);
+			}
+			Execute(ResultsFile, sql + "COMMIT;");
 		}
 
 		/// <summary>

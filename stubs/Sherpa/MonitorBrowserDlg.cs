@@ -32,12 +32,14 @@ namespace Sherpa.SherpaBSTier
 			mSamplesGrid = new DataGridView();
 			mSamplesGrid.Name = "Samples";
 			mSamplesGrid.ReadOnly = true;
+			mSamplesGrid.AllowUserToAddRows = false;
 			mSamplesGrid.Dock = DockStyle.Fill;
 
 			mFiltersGrid = new DataGridView();
 			mFiltersGrid.Name = "Filters";
 			mFiltersGrid.Columns.Add("Column", "Column");
 			mFiltersGrid.Columns.Add("Condition", "Condition (such as LIKE 'QC%' or = 'ann')");
+			mFiltersGrid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
 			mFiltersGrid.Dock = DockStyle.Bottom;
 			mFiltersGrid.Height = 150;
 
