@@ -9,7 +9,6 @@ using System.Threading;
 
 using Sherpa.DataTierInterface;
 using Sherpa.SherpaBSTier;
-using Topos.DatabaseTypes;
 using Topos.ToposExceptions;
 using Topos.TPDBConnection;
 

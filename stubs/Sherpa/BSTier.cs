@@ -1,7 +1,6 @@
 // Stand-in for the host framework's business-services tier (Sherpa.SherpaBSTier): the base class an add-in's
 // BSTier derives from, the add-in manager interface and the few public calls the host program makes on a
 // BSTier. Plain and minimal: only the members the add-in and its host use.
-using System;
 using System.Collections;
 using System.Data;
 using System.IO;
