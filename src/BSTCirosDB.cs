@@ -2068,7 +2068,14 @@ namespace BelveVel.Data
 				{
 					if (sampsTbl.Rows.Count > 0)
 					{
-						sBrwParam.SampleIDs = AddInUtils.BuildSampleIDList(sampsTbl, mIdColName);
+						if (sBrwParam.CalStandards)
+						{
+							sBrwParam.SampleIDs = AddInUtils.BuildStdSampleIDList(sampsTbl.Rows, mIdColName, sBrwParam);
+						}
+						else
+						{
+							sBrwParam.SampleIDs = AddInUtils.BuildSampleIDList(sampsTbl, mIdColName);
+						}
 
 						if (sBrwParam.SampleIDs != null && sBrwParam.SampleIDs.Count > 0)
 						{

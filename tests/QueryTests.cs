@@ -84,6 +84,28 @@ namespace BelveVel.Data.Tests
 		}
 
 		[Fact]
+		public void RefreshOfACalibrationStandardsQueryKeepsTheStandards()
+		{
+			BSTier bsTier = mDb.Connect("SAV Database");
+			SampleBrowserParam query = (SampleBrowserParam)bsTier.BaseISetupParams;
+			query.CalStandards = true;
+			query.SampleIDs = TestDb.List(query.MarkerStdSampleIDs, 101, query.MarkerSampleIDs, 1);
+			query.StartDate = new DateTime(2026, 3, 1);
+			query.EndDate = new DateTime(2026, 3, 2);
+			bsTier.Acquire(AcquisitionType.Primary);
+
+			mDb.AddSamples("ann", new DateTime(2026, 3, 1, 12, 0, 0), 7);
+			DataSet data = bsTier.Refresh();
+			Assert.Equal(new object[] { 101, true, 1, false, 2, false, 7, false },
+				data.Tables["Samples"].Rows.Cast<DataRow>().SelectMany(r => new[] { r["SplID"], r["StdSample"] }));
+
+			query.IsRefreshNewSamplesState = true;
+			Assert.Null(bsTier.Refresh());
+			mDb.AddSamples("ann", DateTime.Now, 8);
+			Assert.Equal(new[] { 8 }, Ids(bsTier.Refresh()));
+		}
+
+		[Fact]
 		public void QueriesAreSavedAndReadBack()
 		{
 			BSTier bsTier = mDb.Connect("SAV Database");

@@ -259,26 +259,24 @@ namespace BelveVel.Data
 		{
 			ApplyCriteria();
 
-			ArrayList stdSamples = new ArrayList();
+			ArrayList selected = new ArrayList();
 			ArrayList samples = new ArrayList();
 			foreach (DataGridViewRow row in mSamplesGrid.Rows)
 			{
 				if (row.Selected)
 				{
 					DataRow sample = ((DataRowView)row.DataBoundItem).Row;
-					bool isStd = sample.Table.Columns.Contains("StdSample") && (bool)sample["StdSample"];
-					(isStd ? stdSamples : samples).Add(sample["SplID"]);
+					selected.Add(sample);
+					samples.Add(sample["SplID"]);
 				}
 			}
-			mParam.SampleIDs.Clear();
 			if (mParam.CalStandards)
 			{
-				AddSampleBlock(mParam.MarkerStdSampleIDs, stdSamples);
-				AddSampleBlock(mParam.MarkerSampleIDs, samples);
+				mParam.SampleIDs = AddInUtils.BuildStdSampleIDList(selected, "SplID", mParam);
 			}
 			else
 			{
-				mParam.SampleIDs.AddRange(samples);
+				mParam.SampleIDs = samples;
 			}
 
 			mParam.DelElementList.Clear();
@@ -290,18 +288,6 @@ namespace BelveVel.Data
 				}
 			}
 			DialogResult = DialogResult.OK;
-		}
-
-		/// <summary>
-		/// Adds the samples behind their marker, when there are any
-		/// </summary>
-		private void AddSampleBlock(int marker, ArrayList sampleIDs)
-		{
-			if (sampleIDs.Count > 0)
-			{
-				mParam.SampleIDs.Add(marker);
-				mParam.SampleIDs.AddRange(sampleIDs);
-			}
 		}
 		#endregion
 	}

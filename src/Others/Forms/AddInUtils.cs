@@ -241,6 +241,44 @@ namespace BelveVel.Data
 		}
 
 		/// <summary>
+		/// BuildStdSampleIDList
+		/// </summary>
+		/// 
+		/// <remarks>Takes the provided sample rows and returns their sample Ids in the form the standard sample
+		/// acquisition reads: the standards (rows with StdSample true) behind MarkerStdSampleIDs, then the samples
+		/// behind MarkerSampleIDs, each block only when it has any</remarks>
+		public static ArrayList BuildStdSampleIDList(IEnumerable rows, string idColName, SampleBrowserParam smplBrwParam)
+		{
+			ArrayList stdSampleIDs = new ArrayList();
+			ArrayList sampleIDs = new ArrayList();
+
+			foreach (DataRow r in rows)
+			{
+				if (r.Table.Columns.Contains("StdSample") && (bool)r["StdSample"])
+				{
+					stdSampleIDs.Add(r[idColName]);
+				}
+				else
+				{
+					sampleIDs.Add(r[idColName]);
+				}
+			}
+
+			ArrayList list = new ArrayList();
+			if (stdSampleIDs.Count > 0)
+			{
+				list.Add(smplBrwParam.MarkerStdSampleIDs);
+				list.AddRange(stdSampleIDs);
+			}
+			if (sampleIDs.Count > 0)
+			{
+				list.Add(smplBrwParam.MarkerSampleIDs);
+				list.AddRange(sampleIDs);
+			}
+			return list;
+		}
+
+		/// <summary>
 		/// BuildManualWhereList
 		/// </summary>
 		/// 
