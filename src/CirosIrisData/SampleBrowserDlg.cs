@@ -87,6 +87,7 @@ namespace BelveVel.Data
 			mCalStandards = Add("CalStandards", null, Check("Calibration standards", mParam.CalStandards));
 			mElements = Add("Elements", null, Check("Elements", mParam.GetElements));
 			mRepeats = Add("Repeats", null, Check("Repeats", mParam.GetRepeats));
+			mRepeats.DataBindings.Add("Enabled", mElements, "Checked");
 			mMethodData = Add("MethodData", null, Check("Methods data", mParam.GetMethodData));
 			mApplySigFigs = Add("ApplySigFigs", null, Check("Significant figures", mParam.ApplySigFigs));
 			mNumSigFigs = Add("NumSigFigs", null, Number(mParam.NumSigFigs));
@@ -205,7 +206,7 @@ namespace BelveVel.Data
 			mParam.GetNoResultsSamples = mNoResults.Checked;
 			mParam.CalStandards = mCalStandards.Checked;
 			mParam.GetElements = mElements.Checked;
-			mParam.GetRepeats = mRepeats.Checked;
+			mParam.GetRepeats = mElements.Checked && mRepeats.Checked;
 			mParam.GetMethodData = mMethodData.Checked;
 			mParam.ApplySigFigs = mApplySigFigs.Checked;
 			mParam.NumSigFigs = (int)mNumSigFigs.Value;
