@@ -92,7 +92,10 @@ namespace BelveVel.Data.Example
 			switch (command)
 			{
 				case "setup":
-					Save(bsTier.RunSetup(), bsTier, queryFile);
+					if (Save(bsTier.RunSetup(), bsTier, queryFile))
+					{
+						Print(Load(bsTier));
+					}
 					break;
 				case "browse":
 					Print(bsTier.GetBrowserData());
@@ -129,7 +132,7 @@ namespace BelveVel.Data.Example
 			}
 		}
 
-		static void Save(bool accepted, BSTier bsTier, string queryFile)
+		static bool Save(bool accepted, BSTier bsTier, string queryFile)
 		{
 			if (accepted)
 			{
@@ -139,6 +142,7 @@ namespace BelveVel.Data.Example
 				}
 			}
 			Console.WriteLine(accepted ? "Query saved to " + queryFile : "Cancelled");
+			return accepted;
 		}
 
 		/// <summary>
@@ -177,6 +181,7 @@ namespace BelveVel.Data.Example
 				Console.WriteLine("Monitoring for " + args[3] + " seconds");
 				Thread.Sleep(int.Parse(args[3]) * 1000);
 				monitor.StopMonitoring();
+				monitor.GetMonitorDataPending();
 			}
 			monitor.MonitorDispose();
 		}
