@@ -5,7 +5,7 @@
 set -e
 cd "$(dirname "$0")/.."
 demo=example/demo
-if [ -z "$(find "$demo/Results/SavDB_Results.mdb" -newermt today 2>/dev/null)" ]; then
+if [ -z "$(find "$demo/Results/SavDB_Results.mdb" -newermt "$(date +%F)" 2>/dev/null)" ]; then
 	rm -rf "$demo"
 	mkdir -p "$demo/Results"
 	sqlite3 "$demo/Results/SavDB_Results.mdb" < stubs/Access/SavDB_Results.sql
