@@ -378,18 +378,26 @@ namespace BelveVel.Data
                                             if (mDS.Tables.Contains("SampleDefTemp"))
                                             {
                                                 DataTable smplDefTemp = mDS.Tables["SampleDefTemp"];
-                                                if (smplDefTemp != null && smplDefTemp.Rows.Count > 0)
+                                                try
                                                 {
-                                                    mDS.Tables.Add(mMonTbl);
-                                                    AddRelation(mDS, "Samples", "SplID",
-                                                                                            "SampleDefTemp", "SplID",
-                                                                                            "SampleDefTempRel", false);
+                                                    if (smplDefTemp != null && smplDefTemp.Rows.Count > 0)
+                                                    {
+                                                        mDS.Tables.Add(mMonTbl);
+                                                        AddRelation(mDS, "Samples", "SplID",
+                                                                                                "SampleDefTemp", "SplID",
+                                                                                                "SampleDefTempRel", false);
 
-                                                    AddInUtils.ResolveSplDef(mDS, 0);
-                                                    mDS.Relations.Remove("SampleDefTempRel");
-                                                    mDS.Tables.Remove(mMonTbl);     //Doesnt dispose table, just remove Its parent
+                                                        AddInUtils.ResolveSplDef(mDS, 0);
+                                                    }
                                                 }
-                                                mDS.Tables.Remove("SampleDefTemp");
+                                                finally
+                                                {   //Also when resolving failed, so that the next tick can add them again
+                                                    if (mDS.Relations.Contains("SampleDefTempRel"))
+                                                        mDS.Relations.Remove("SampleDefTempRel");
+                                                    if (mMonTbl.DataSet == mDS)
+                                                        mDS.Tables.Remove(mMonTbl);     //Doesnt dispose table, just remove Its parent
+                                                    mDS.Tables.Remove("SampleDefTemp");
+                                                }
                                             }
                                             mMonBrwParam.ManualWhereList = null;
                                         }

@@ -121,6 +121,23 @@ namespace BelveVel.Data.Tests
 		}
 
 		[Fact]
+		public void AFailedPollLeavesTheNextOnesWorking()
+		{
+			BSTier bsTier = mDb.Connect("Monitor");
+			((MonitorBrowserParam)bsTier.BaseISetupParams).FilterList.Add("User", "= 'bob'");
+			IMonitor monitor = Monitor(bsTier, false, 1);
+			TestDb.Execute(mDb.ResultsFile, "INSERT INTO KSampleIdDefTbl VALUES (7, NULL, 'no identifier')");
+			Assert.True(monitor.StartMonitoring());
+
+			mDb.AddSamples("bob", DateTime.Now, 7);
+			Assert.Contains("Failed getting Monitor Data", (string)Next());
+			mDb.AddSamples("bob", DateTime.Now, 8);
+
+			Assert.Equal(MonitorAcqType.MONITOR_WAIT, Next());
+			Assert.Equal(new[] { 8 }, Ids(bsTier));
+		}
+
+		[Fact]
 		public void RealTimeModeGivesTheFirstDataThenAsksTheHostToGetTheNext()
 		{
 			BSTier bsTier = mDb.Connect("Monitor");
