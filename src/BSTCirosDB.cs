@@ -1172,7 +1172,7 @@ namespace BelveVel.Data
 						iteration++;
 					}
 
-					if (iteration == 2)
+					if (iteration == 3)
 						break;
 				}
 			}

@@ -98,6 +98,7 @@ namespace BelveVel.Data.Tests
 			Assert.Equal(new object[] { "Cu 324.754", "Cu 324.754" }, repeats.Select(r => r["Element"]));
 			Assert.Equal(new object[] { 11900.0, 12100.0 }, repeats.Select(r => r["Intensity"]));
 			Assert.Equal(new object[] { 10900.0, 11100.0 }, repeats.Select(r => r["IntensityBGCorrected"]));
+			Assert.Equal(new object[] { 0.89, 0.91 }, repeats.Select(r => r["IntensityRelative"]));
 			Assert.Equal(2, data.Tables["Repeats"].Rows.Count);
 		}
 
