@@ -714,11 +714,11 @@ namespace BelveVel.Data
 					ApplyElementsIntensityValues(eleRow, elementName, sampleTypeID, ref minSaveValue, ref maxSaveValue);
 					if (minSaveValue != -9999.9)
 					{
-						minSaveValue = (double)GetConc(unit, minSaveValue);
+						minSaveValue = (double)(GetConc(unit, minSaveValue) ?? minSaveValue);
 					}
 					if (maxSaveValue != -9999.9)
 					{
-						maxSaveValue = (double)GetConc(unit, maxSaveValue);
+						maxSaveValue = (double)(GetConc(unit, maxSaveValue) ?? maxSaveValue);
 					}
 				}
 

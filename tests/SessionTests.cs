@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -100,6 +101,26 @@ namespace BelveVel.Data.Tests
 			Assert.Equal(new object[] { 10900.0, 11100.0 }, repeats.Select(r => r["IntensityBGCorrected"]));
 			Assert.Equal(new object[] { 0.89, 0.91 }, repeats.Select(r => r["IntensityRelative"]));
 			Assert.Equal(2, data.Tables["Repeats"].Rows.Count);
+		}
+
+		[Fact]
+		public void AControlStandardInCountsWithoutALowerLimitIsChecked()
+		{
+			TestDb.Execute(Path.Combine(mDb.Dir, "SavDB_Methods.mdb"), @"
+INSERT INTO MethodTbl VALUES ('Counts', 'ann', '', '2026-01-01 00:00:00', '2026-01-01 00:00:00',
+ 'KMethod KString 6 Counts KMethElement KString 2 Cu KString 3 cps KMethLine KString 10 Cu 324.754 KString 7 L324-Cu KMethEnd');
+INSERT INTO MethCtrlStdConcentrationsTbl VALUES ('Counts', 'CCV 2', 'Cu', 'cps', 5000, NULL, 6000, 5);
+INSERT INTO MethCtrlStdTbl VALUES ('Counts', 'CCV 2', 0);");
+			TestDb.Execute(mDb.ResultsFile, @"
+INSERT INTO KSampleResultTbl VALUES (7, 'CCV 2', '2026-03-01 12:00:00', 'Counts', 1, 'ann', 4);
+INSERT INTO KMeasureResultTbl VALUES (70, 7, -1, 0, 0);
+INSERT INTO KResultValueTbl VALUES (700, 70, 'Cu', 5000, 65, 2), (701, 70, 'Cu', 100, 257, 2),
+ (702, 70, 'L324-Cu', 5000, 64, 1), (703, 70, 'L324-Cu', 5000, 65, 1), (704, 70, 'L324-Cu', 4900, 66, 1),
+ (705, 70, 'L324-Cu', 1.0, 72, 1), (706, 70, 'L324-Cu', 50, 257, 1);");
+
+			// no unit conversion for cps: the detection limit of the line and the limits stay as they are
+			DataRow cu = Row(Acquire(q => q.SampleIDs = TestDb.List(7)), "ElementLines", 7, "Cu");
+			Assert.Equal(new object[] { "Pass", 50.0, "cps" }, new[] { cu["CheckResult"], cu["ConcMin"], cu["Unit"] });
 		}
 
 		[Fact]

@@ -134,9 +134,9 @@ namespace BelveVel.Data
                 DataRow other = mFindElem[element] as DataRow;
                 if (other != null)
                 {
-                    limitMin = (double)other[mLimitMinIdx];
-                    limitMax = (double)other[mLimitMaxIdx];
-                    targetConc = (double)other[mTargetConcIdx];
+                    limitMin = other[mLimitMinIdx] as double? ?? limitMin;
+                    limitMax = other[mLimitMaxIdx] as double? ?? limitMax;
+                    targetConc = other[mTargetConcIdx] as double? ?? targetConc;
                     sampleClass = mSampleClass;
                     rCode = true;
                 }
