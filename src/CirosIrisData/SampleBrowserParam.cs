@@ -218,7 +218,7 @@ namespace BelveVel.Data
 		}
 		#endregion
 
-		#region ISekrStable members
+		#region ISerializable members
 		// bool variable, for the sample browser, determine what to retrieve
 		public bool Unknowns
 		{

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Data.OleDb;
 using System.Text;
-using BelveVel.Data;
 
 using Topos.TPDataTier;
 
@@ -96,13 +95,13 @@ namespace BelveVel.Data
 
             TableName = "MethodControlStd";
 
-            string strBuilder;
+            string query;
             OleDbCommand cmd;
             DataTable dataTable = new DataTable();
 
-            strBuilder = "SELECT SampleClass FROM MethCtrlStdTbl WHERE MethName = @methodName and CtrlStdName = @sampleName ";
+            query = "SELECT SampleClass FROM MethCtrlStdTbl WHERE MethName = @methodName and CtrlStdName = @sampleName ";
 
-            cmd = new OleDbCommand(strBuilder, Connection);
+            cmd = new OleDbCommand(query, Connection);
             cmd.Parameters.AddWithValue("@methodName", SqlDbType.Text).Value = methodName;
             cmd.Parameters.AddWithValue("@sampleName", SqlDbType.Text).Value = sampleName;
 
@@ -131,12 +130,12 @@ namespace BelveVel.Data
 
             if (mFindElem != null && mFindElem.Count > 0)
             {
-                DataRow other = mFindElem[element] as DataRow;
-                if (other != null)
+                DataRow limitRow = mFindElem[element] as DataRow;
+                if (limitRow != null)
                 {
-                    limitMin = other[mLimitMinIdx] as double? ?? limitMin;
-                    limitMax = other[mLimitMaxIdx] as double? ?? limitMax;
-                    targetConc = other[mTargetConcIdx] as double? ?? targetConc;
+                    limitMin = limitRow[mLimitMinIdx] as double? ?? limitMin;
+                    limitMax = limitRow[mLimitMaxIdx] as double? ?? limitMax;
+                    targetConc = limitRow[mTargetConcIdx] as double? ?? targetConc;
                     sampleClass = mSampleClass;
                     rCode = true;
                 }

@@ -34,7 +34,6 @@ namespace BelveVel.Data
                 {
                     if (conarr[1].Contains("\\Results"))
                     {
-                        index = -1;
                         index = conarr[1].IndexOf("Results");
                         connectionPath = conarr[1].Remove(index, conarr[1].Length - index);
                     }
@@ -87,7 +86,6 @@ namespace BelveVel.Data
                 {
                     if (conarr[1].Contains("\\Results"))
                     {
-                        index = -1;
                         index = conarr[1].IndexOf("Results");
                         connectionPath = conarr[1].Remove(index, conarr[1].Length - index);
                     }
