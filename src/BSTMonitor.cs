@@ -32,7 +32,7 @@ namespace BelveVel.Data
         private ProviderMelvavelAccess mProviderMonitor = null;
         private MonitorBrowserParam mMonBrwParam = null;
         private Stream mSaveBrwParams;
-        private System.Timers.Timer mMonitorDB;
+        private System.Timers.Timer mMonitorTimer;
         private DataTable mLastTbl;
         private DataTable mMonTbl;
         private DataSet mDS;
@@ -120,24 +120,24 @@ namespace BelveVel.Data
 
             if (!mTest)
             {
-                mMonitorDB = new System.Timers.Timer(4000);
+                mMonitorTimer = new System.Timers.Timer(4000);
             }
             else
             {
-                mMonitorDB = new System.Timers.Timer(6000);
+                mMonitorTimer = new System.Timers.Timer(6000);
             }
 
-            mMonitorDB.Elapsed += new ElapsedEventHandler(OnTimedEvent);
+            mMonitorTimer.Elapsed += new ElapsedEventHandler(OnTimedEvent);
         }
 
 
         protected void Dispose(bool disposing)
         {
-            if (disposing && mMonitorDB != null)
+            if (disposing && mMonitorTimer != null)
             {
-                mMonitorDB.Enabled = false;
-                mMonitorDB.Close();
-                mMonitorDB.Dispose();
+                mMonitorTimer.Enabled = false;
+                mMonitorTimer.Close();
+                mMonitorTimer.Dispose();
             }
         }
 
@@ -217,7 +217,7 @@ namespace BelveVel.Data
             //Make sure we have freshen the interface
             if (mMonBrwParam != null)
             {
-                mISetupParams = (ISetupParams)mMonBrwParam;
+                mISetupParams = mMonBrwParam;
             }
             return mISetupParams;
         }
@@ -264,7 +264,7 @@ namespace BelveVel.Data
             // I can support the same combined filtering using different filters on the same column name
             // unlike with the DataTable Select do not apply filters using - if columnName is not available in DataTable
 
-            bool columnNamesHaveNoting = true;
+            bool filterColumnsExist = true;
 
             string[] fNames = mMonBrwParam.FilterList.FilterColNames();
             if (fNames != null)
@@ -273,11 +273,11 @@ namespace BelveVel.Data
                 {
                     if (!mMonTbl.Columns.Contains(nm))
                     {
-                        columnNamesHaveNoting = false;
+                        filterColumnsExist = false;
                         break;
                     }
                 }
-                if (columnNamesHaveNoting)
+                if (filterColumnsExist)
                 {
                     string rowFilter;
                     int i;
@@ -756,7 +756,7 @@ namespace BelveVel.Data
                         mMonBrwParam.SampleIDs.Clear();
                     }
 
-                    mMonitorDB.Enabled = true;
+                    mMonitorTimer.Enabled = true;
                 }
 
             }
@@ -769,29 +769,29 @@ namespace BelveVel.Data
             }
             finally
             {
-                mIsMonitorStarted = mMonitorDB.Enabled;
+                mIsMonitorStarted = mMonitorTimer.Enabled;
             }
-            return mMonitorDB.Enabled;
+            return mMonitorTimer.Enabled;
         }
 
         public bool StopMonitoring()
         {
-            mMonitorDB.Enabled = false;
+            mMonitorTimer.Enabled = false;
             mIsMonitorStarted = false;
 
-            return mMonitorDB.Enabled;
+            return mMonitorTimer.Enabled;
         }
 
         public bool MonitorStatus()
         {
-            mIsMonitorStarted = mMonitorDB.Enabled;
+            mIsMonitorStarted = mMonitorTimer.Enabled;
 
-            return mMonitorDB.Enabled;
+            return mMonitorTimer.Enabled;
         }
 
         public void SetupMonitor(bool isMonRT, int interval, int sampleCnt)
         {
-            mMonitorDB.Interval = (double)(interval * 1000);
+            mMonitorTimer.Interval = interval * 1000;
             mIsMonitorRT = isMonRT;
             mRequestedSampleCnt = sampleCnt;
             if (isMonRT)
