@@ -183,7 +183,7 @@ namespace BelveVel.Data
 		 */
 		private string GetToken()
 		{
-			StringBuilder string2 = new StringBuilder();
+			StringBuilder token = new StringBuilder();
 
 			while (mTokenCnt < mTokenString.Length)
 			{
@@ -192,11 +192,11 @@ namespace BelveVel.Data
 					mTokenCnt++;
 					break;
 				}
-				string2.Append(mTokenString[mTokenCnt]);
+				token.Append(mTokenString[mTokenCnt]);
 				mTokenCnt++;
 			}
 
-			return string2.ToString();
+			return token.ToString();
 		}
 
 		/* Get the fixed string from the tokenize string
@@ -204,16 +204,16 @@ namespace BelveVel.Data
 		 */
 		private string GetToken(int readCnt)
 		{
-			StringBuilder string2 = new StringBuilder();
+			StringBuilder token = new StringBuilder();
 
 			for (int i = 0; mTokenCnt < mTokenString.Length && i < readCnt; i++)
 			{
-				string2.Append(mTokenString[mTokenCnt]);
+				token.Append(mTokenString[mTokenCnt]);
 				mTokenCnt++;
 			}
 			mTokenCnt++;		// Move past delimiter
 
-			return string2.ToString();
+			return token.ToString();
 		}
 
 		// Skip to next string; 
@@ -415,7 +415,7 @@ namespace BelveVel.Data
 						object TypeVal = ((SampleBrowserParam)mISetupParams).GetSampleType((int)row[smpleTypeIdIdx]);
 						if (TypeVal != null)
 						{
-							row[smpleTypeIdx] = (string)TypeVal;
+							row[smpleTypeIdx] = TypeVal;
 						}
 					}
 				}
@@ -591,12 +591,12 @@ namespace BelveVel.Data
 			/* Load the joining field with lookup table */
 			int metdNameFldS = smplTbl.Columns.IndexOf("MethodName");
 			int metdIDFldS = smplTbl.Columns.IndexOf("MethodID");
-			object methodName;
+			object methodID;
 			foreach (DataRow row in smplTbl.Rows)
 			{
-				methodName = methodNames[row[metdNameFldS].ToString()];
-				if (methodName != null)
-					row[metdIDFldS] = (int)methodName;
+				methodID = methodNames[row[metdNameFldS].ToString()];
+				if (methodID != null)
+					row[metdIDFldS] = methodID;
 			}
 		}
 
@@ -688,7 +688,7 @@ namespace BelveVel.Data
 				eleRow[eleUnitIdx] = unit;
 				if (unitConvert != null)
 				{
-					eleRow[eleMeanConcIdx] = (double)unitConvert;
+					eleRow[eleMeanConcIdx] = unitConvert;
 				}
 				else
 				{
@@ -702,8 +702,7 @@ namespace BelveVel.Data
 					dataValue = GetConc(GetCommUnit, dataDoubleValue);
 					if (dataValue != null)
 					{
-						double commUnitDataVal = (double)dataValue;
-						eleRow[eleCommConcIdx] = formatValSigFigs(commUnitDataVal);
+						eleRow[eleCommConcIdx] = formatValSigFigs((double)dataValue);
 					}
 				}
 
@@ -831,15 +830,14 @@ namespace BelveVel.Data
 					else if (idenTypeID == 129)	// SD
 					{
 						eleRow[eleStdDevIdx] = formatValSigFigs((double)dataValue);
-						double meanVall = meanConc;
 						double rsdv;
-						if (meanVall == 0)
+						if (meanConc == 0)
 						{
 							rsdv = 0;
 						}
 						else
 						{
-							rsdv = System.Math.Abs(((double)(eleRow[eleStdDevIdx])) / meanVall * 100.0);
+							rsdv = System.Math.Abs(((double)(eleRow[eleStdDevIdx])) / meanConc * 100.0);
 						}
 						if (!mSmplBrwParam.ApplySigFigs)
 						{
@@ -1112,7 +1110,7 @@ namespace BelveVel.Data
 			tmpdataValue = GetConc(unit, dataDoubleValue);
 			if (tmpdataValue != null)
 			{
-				repRow[repConcIdx] = (double)tmpdataValue;
+				repRow[repConcIdx] = tmpdataValue;
 			}
 			else
 			{
@@ -1125,7 +1123,7 @@ namespace BelveVel.Data
 				tmpdataValue = GetConc(GetCommUnit, dataDoubleValue);
 				if (tmpdataValue != null)
 				{
-					repRow[repCommConcIdx] = (double)tmpdataValue;
+					repRow[repCommConcIdx] = tmpdataValue;
 				}
 			}
 
@@ -1267,7 +1265,7 @@ namespace BelveVel.Data
 			string elementName;
 			string unit;
 			double	totDilution;
-			object tmporice;
+			object tmpTotDilution;
 			object tmpIdObj;
 			int smplTypeID;
 			string eleLineName;
@@ -1293,7 +1291,7 @@ namespace BelveVel.Data
 
 			int sampleIdx = sampleTbl.Columns.IndexOf("SampleName");
 			int MethNameFld = sampleTbl.Columns.IndexOf("MethodName");
-			int tOriceFld = sampleTbl.Columns.IndexOf("<-TotalDilution->");
+			int totDilutionFld = sampleTbl.Columns.IndexOf("<-TotalDilution->");
 			int smplTypeFld = sampleTbl.Columns.IndexOf("SampleTypeID");
 
 			if (elementTbl == null) 
@@ -1384,10 +1382,10 @@ namespace BelveVel.Data
 				delRow = true;
 
 				totDilution = 1;
-				tmporice = nextRow[tOriceFld];
-				if (tmporice != System.DBNull.Value)
+				tmpTotDilution = nextRow[totDilutionFld];
+				if (tmpTotDilution != System.DBNull.Value)
 				{
-					totDilution = System.Convert.ToDouble(tmporice);
+					totDilution = System.Convert.ToDouble(tmpTotDilution);
 				}
 				
 				smplTypeID = -1;		// int - SmplType
@@ -1514,7 +1512,7 @@ namespace BelveVel.Data
 							tmpIdObj = chkEleIdNos[elementName];
 							if (tmpIdObj != null)
 							{
-								repRow[repEleIDIdx] = (int)tmpIdObj;
+								repRow[repEleIDIdx] = tmpIdObj;
 							}
 						}
 
@@ -1911,8 +1909,8 @@ namespace BelveVel.Data
 				{
 					if (mSmplBrwParam.ManualWhereList != null)
 					{
-						IGetData meString = mProviderAccess.GetCirosMethodList();
-						meString.GetSessionData(dataSet, mISetupParams);
+						IGetData methodList = mProviderAccess.GetCirosMethodList();
+						methodList.GetSessionData(dataSet, mISetupParams);
 					}
 
 					if (mSmplBrwParam.CalStandards && mSmplBrwParam.ManualStdWhereList != null)
