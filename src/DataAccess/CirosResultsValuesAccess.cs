@@ -1,7 +1,6 @@
 using System.Data;
 using System.Data.OleDb;
 using System.Text;
-using BelveVel.Data;
 
 using Sherpa.BSTierInterface;
 using Sherpa.DataTierInterface;

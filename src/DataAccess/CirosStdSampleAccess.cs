@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Data.OleDb;
 using System.Text;
-using BelveVel.Data;
 
 using Sherpa.BSTierInterface;
 using Sherpa.DataTierInterface;
@@ -23,7 +22,7 @@ namespace BelveVel.Data
         #region IGetData Members
         public void GetBrowserData(DataSet dataSet, ISetupParams brParam)
         {
-            int idx = -1;
+            int rowsReturned = -1;
 
             StringBuilder strBuilder;
 
@@ -112,11 +111,11 @@ namespace BelveVel.Data
                     count = dataSet.Tables["Samples"].Rows.Count;
                 }
 
-                idx = base.LoadDataSet(dataSet, cmd);
+                rowsReturned = base.LoadDataSet(dataSet, cmd);
 
-                if (idx > 0 && dataSet.Tables.Contains("Samples") && count < dataSet.Tables["Samples"].Rows.Count)
+                if (rowsReturned > 0 && dataSet.Tables.Contains("Samples") && count < dataSet.Tables["Samples"].Rows.Count)
                 {
-                    sampleBrowserParam.ManualStdWhereList = AddInUtils.BuildManualWhereList(dataSet.Tables["Samples"], "SplID", count++);
+                    sampleBrowserParam.ManualStdWhereList = AddInUtils.BuildManualWhereList(dataSet.Tables["Samples"], "SplID", count);
                 }
                
             }

@@ -6,7 +6,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
 using Sherpa.SherpaBSTier;
 using Topos.ToposExceptions;
-using BelveVel.Data;
 
 
 namespace BelveVel.Data
