@@ -124,6 +124,21 @@ INSERT INTO KResultValueTbl VALUES (700, 70, 'Cu', 5000, 65, 2), (701, 70, 'Cu',
 		}
 
 		[Fact]
+		public void MethodsAndStandardsAreFoundUnderAFolderNamedWithResults()
+		{
+			mDb.Dispose();
+			mDb = new TestDb("LabResults");
+			DataSet data = Acquire(q =>
+			{
+				q.CalStandards = true;
+				q.SampleIDs = TestDb.List(q.MarkerStdSampleIDs, 101, q.MarkerSampleIDs, 1);
+			});
+
+			Assert.Equal(new object[] { 101, 1 }, data.Tables["Samples"].Rows.Cast<DataRow>().Select(r => r["SplID"]));
+			Assert.Equal("Metals", data.Tables["Method"].Rows.Cast<DataRow>().Single()["MethodName"]);
+		}
+
+		[Fact]
 		public void CalibrationStandardsAreLoadedThroughTheMarkers()
 		{
 			DataSet data = Acquire(q =>

@@ -89,9 +89,16 @@ INSERT INTO MethCtrlStdTbl VALUES ('Metals', 'CCV 1', 0), ('Metals', 'QC Check',
 
 		public readonly string Dir;
 
-		public TestDb()
+		public TestDb() : this("BelveVelTest")
 		{
-			Dir = Path.Combine(Path.GetTempPath(), "BelveVelTest" + Guid.NewGuid().ToString("N"));
+		}
+
+		/// <summary>
+		/// The files in a new temporary folder whose name starts with the prefix
+		/// </summary>
+		public TestDb(string prefix)
+		{
+			Dir = Path.Combine(Path.GetTempPath(), prefix + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(Path.Combine(Dir, "Results"));
 			Make(ResultsFile, "SavDB_Results.sql", Results);
 			Make(Path.Combine(Dir, "SavDB_StandardResults.mdb"), "SavDB_Results.sql", Standards);

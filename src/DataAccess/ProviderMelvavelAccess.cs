@@ -34,7 +34,7 @@ namespace BelveVel.Data
                 {
                     if (conarr[1].Contains("\\Results"))
                     {
-                        index = conarr[1].IndexOf("Results");
+                        index = conarr[1].IndexOf("\\Results") + 1;
                         connectionPath = conarr[1].Remove(index, conarr[1].Length - index);
                     }
                     else
@@ -86,7 +86,7 @@ namespace BelveVel.Data
                 {
                     if (conarr[1].Contains("\\Results"))
                     {
-                        index = conarr[1].IndexOf("Results");
+                        index = conarr[1].IndexOf("\\Results") + 1;
                         connectionPath = conarr[1].Remove(index, conarr[1].Length - index);
                     }
                     else
