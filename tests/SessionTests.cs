@@ -82,6 +82,14 @@ namespace BelveVel.Data.Tests
 		}
 
 		[Fact]
+		public void SamplesNoLongerStoredGiveAnEmptySession()
+		{
+			DataSet data = Acquire(q => q.SampleIDs = TestDb.List(99));
+			Assert.Equal(0, data.Tables["Samples"].Rows.Count);
+			Assert.Equal(0, data.Tables["Method"].Rows.Count);
+		}
+
+		[Fact]
 		public void ElementLinesModeGivesLinesAndLeavesOutDeletedElements()
 		{
 			DataSet data = Acquire(q =>

@@ -79,6 +79,8 @@ namespace BelveVel.Data
 				}
 				manualWhere.Append(")");
 			}
+			else
+				manualWhere.Append("(NULL)");		// no methods in the list: the query finds none
 			sqlCmd = new StringBuilder("SELECT `Name` AS [MethodName], Author, Comment, CreationDate, LastChange, SerializedMethod ");
 			sqlCmd.Append(" FROM MethodTbl WHERE `Name` IN ");
             sqlCmd.Append(manualWhere.ToString());
