@@ -823,6 +823,7 @@ namespace BelveVel.Data
             mbrw.ShowDialog();
 
             bool retVal = mbrw.GetChangeStatus();
+            mbrw.Dispose();
 
             if (!retVal)
             {

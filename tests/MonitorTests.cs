@@ -205,8 +205,10 @@ namespace BelveVel.Data.Tests
 			BSTier bsTier = mDb.Connect("Monitor");
 			((MonitorBrowserParam)bsTier.BaseISetupParams).FilterList.Add("User", "= 'bob'");
 			IMonitor monitor = Monitor(bsTier, false, 1);
+			MonitorBrowserDlg shown = null;
 			DialogDriver<MonitorBrowserDlg> driver = new DialogDriver<MonitorBrowserDlg>(dialog =>
 			{
+				shown = dialog;
 				DataGridView filters = DialogDriver<MonitorBrowserDlg>.Find<DataGridView>(dialog, "Filters");
 				filters.Rows[0].Cells[1].Value = "= 'ann'";
 				DialogDriver<MonitorBrowserDlg>.Find<Button>(dialog, "Cancel").PerformClick();
@@ -215,6 +217,7 @@ namespace BelveVel.Data.Tests
 			Assert.False(monitor.SetupMonitorQuery());
 			driver.Check();
 			Assert.Equal("([User] = 'bob')", ((MonitorBrowserParam)bsTier.BaseISetupParams).FilterList.BuildDataViewFilters());
+			Assert.True(shown.IsDisposed);
 		}
 	}
 }
